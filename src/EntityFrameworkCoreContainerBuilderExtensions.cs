@@ -1,0 +1,56 @@
+using System;
+using Autofac;
+using EasilyFramework.Domain.Repositories;
+using EasilyFramework.EntityFrameworkCore.Linq;
+using EasilyFramework.EntityFrameworkCore.Repositories;
+using EasilyFramework.EntityFrameworkCore.Uow;
+using EasilyFramework.Uow;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EasilyFramework.EntityFrameworkCore;
+
+public static class EntityFrameworkCoreContainerBuilderExtensions
+{
+    /// <summary>
+    /// Adds all core infrastructure and repository implementations for EasilyFramework based on Entity Framework Core.
+    /// </summary>
+    public static ContainerBuilder AddEasilyEntityFrameworkCore(this ContainerBuilder builder)
+    {
+        // 注册高效异步查询
+        builder.RegisterInstance(EfCoreAsyncQueryableExecuter.Instance)
+            .As<IAsyncQueryableExecuter>()
+            .SingleInstance();
+
+        // 注册通用仓储
+        builder.RegisterGeneric(typeof(EfCoreRepository<,>))
+            .As(typeof(IRepository<>))
+            .InstancePerLifetimeScope();
+
+        // The two- and three-parameter open generics map onto the one- and two-parameter
+        // repository interfaces, so both generic arities must line up.
+        builder.RegisterGeneric(typeof(EfCoreRepository<,,>))
+            .As(typeof(IRepository<,>))
+            .InstancePerLifetimeScope();
+
+        return builder;
+    }
+
+    /// <summary>
+    /// 注册特定的 DbContext 实例。
+    /// </summary>
+    public static ContainerBuilder AddDbContext<TDbContext>(this ContainerBuilder builder, Action<DbContextOptionsBuilder> optionsAction = null)
+        where TDbContext : DbContext
+    {
+        builder.Register(ctx =>
+        {
+            var optionsBuilder = new DbContextOptionsBuilder<TDbContext>();
+            optionsAction?.Invoke(optionsBuilder);
+            // TDbContext needs a public constructor that takes only the options. Activator cannot
+            // supply the optional filter, user, tenant or clock dependencies, so those stay null.
+            return (TDbContext)Activator.CreateInstance(typeof(TDbContext), optionsBuilder.Options);
+        }).As<TDbContext>().InstancePerLifetimeScope();
+
+        return builder;
+    }
+}

@@ -1,0 +1,9 @@
+namespace EasilyFramework.EntityFrameworkCore;
+
+/// <summary>
+/// Exposes whether soft-deleted rows are filtered from queries.
+/// </summary>
+public interface ISoftDeleteQueryFilter
+{
+    bool IsSoftDeleteFilterEnabled { get; }
+}
