@@ -38,6 +38,7 @@ public static class EasilyEntityFrameworkCoreServiceCollectionExtensions
         // TryAdd leaves any earlier registration in place, so an application can register its own
         // unit of work before calling this method and keep it.
         services.TryAddTransient<IUnitOfWork, EfCoreUnitOfWork>();
+        services.TryAddScoped<IUnitOfWorkManager, UnitOfWorkManager>();
 
         // Only public DbSet properties are scanned; entities configured solely in OnModelCreating
         // get no repository registrations.

@@ -1,5 +1,4 @@
 using EasilyFramework.Domain.Entities;
-using EasilyFramework.Domain.Repositories.EntityFrameworkCore;
 using EasilyFramework.EntityFrameworkCore.Uow;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -1,0 +1,18 @@
+namespace EasilyFramework.Core.Exceptions;
+
+/// <summary>
+/// Thrown when an entity belongs to a tenant other than the current one.
+/// </summary>
+public class TenantMismatchException : Exception
+{
+    public Guid? CurrentTenantId { get; }
+
+    public Guid? EntityTenantId { get; }
+
+    public TenantMismatchException(Guid? currentTenantId, Guid? entityTenantId)
+        : base($"The entity belongs to tenant '{entityTenantId}', but the current tenant is '{currentTenantId}'.")
+    {
+        CurrentTenantId = currentTenantId;
+        EntityTenantId = entityTenantId;
+    }
+}

@@ -1,0 +1,8 @@
+namespace EasilyFramework.Domain.Entities;
+
+/// <summary>
+/// Marks a domain entity.
+/// </summary>
+public interface IEntity
+{
+}

@@ -1,0 +1,9 @@
+namespace EasilyFramework.Uow;
+
+/// <summary>
+/// Lists the entities whose changes are not saved yet.
+/// </summary>
+public interface IEntityChangeTracker
+{
+    IEnumerable<object> GetTrackedEntities();
+}

@@ -1,0 +1,35 @@
+using EasilyFramework.Domain.Repositories;
+using EasilyFramework.EntityFrameworkCore.Uow;
+using EasilyFramework.Uow;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BackEnd.Tests;
+
+public class RegistrationTests
+{
+    [Fact]
+    public async Task AddEasilyDbContext_RegistersEveryRepositoryFormAndTheyWork()
+    {
+        using var app = new TestApp();
+        var id = await app.InScope(async sp =>
+        {
+            Assert.NotNull(sp.GetRequiredService<TestDbContext>());
+            Assert.NotNull(sp.GetRequiredService<IEfCoreDbContextProvider<TestDbContext>>());
+            Assert.NotNull(sp.GetRequiredService<IUnitOfWork>());
+            foreach (var type in new[] { typeof(Book), typeof(Author), typeof(AuditRecord<Guid>) })
+            {
+                var key = type.GetProperty("Id")!.PropertyType;
+                foreach (var service in new[] { typeof(IRepository<>), typeof(IReadOnlyRepository<>), typeof(IBasicRepository<>) })
+                    Assert.NotNull(sp.GetRequiredService(service.MakeGenericType(type)));
+                foreach (var service in new[] { typeof(IRepository<,>), typeof(IReadOnlyRepository<,>), typeof(IBasicRepository<,>) })
+                    Assert.NotNull(sp.GetRequiredService(service.MakeGenericType(type, key)));
+            }
+
+            var book = await sp.GetRequiredService<IBasicRepository<Book, Guid>>().InsertAsync(new Book { Title = "A" }, autoSave: true);
+            return book.Id;
+        });
+
+        var found = await app.InScope(sp => sp.GetRequiredService<IReadOnlyRepository<Book, Guid>>().FindAsync(id));
+        Assert.Equal("A", found!.Title);
+    }
+}
