@@ -49,6 +49,11 @@ public abstract class EasilyDbContext<TDbContext> : DbContext, ISoftDeleteQueryF
     public Guid? CurrentTenantId => _currentTenant?.Id;
 
     /// <summary>
+    /// 下次保存时物理删除的实体（不转换为软删除）。
+    /// </summary>
+    public ISet<object> HardDeletedEntities { get; } = new HashSet<object>(ReferenceEqualityComparer.Instance);
+
+    /// <summary>
     /// Every dependency is optional. With none supplied, both filters count as enabled, times come
     /// from DateTime.Now, and no tenant or user values are filled in.
     /// </summary>
@@ -181,8 +186,11 @@ public abstract class EasilyDbContext<TDbContext> : DbContext, ISoftDeleteQueryF
                     ValidateAndSetTenant(entry, false);
                     // Deleted entries get no modification audit and no new stamp, because
                     // HandleConcurrency runs only for Modified. A soft-deleted row therefore keeps
-                    // its old stamp.
-                    HandleSoftDelete(entry);
+                    // its old stamp. A hard delete keeps its Deleted state and removes the row.
+                    if (!HardDeletedEntities.Remove(entry.Entity))
+                    {
+                        HandleSoftDelete(entry);
+                    }
                     break;
             }
         }

@@ -6,4 +6,9 @@ namespace EasilyFramework.EntityFrameworkCore;
 public interface ISoftDeleteQueryFilter
 {
     bool IsSoftDeleteFilterEnabled { get; }
+
+    /// <summary>
+    /// Entities that the next save removes for real instead of soft-deleting them.
+    /// </summary>
+    ISet<object> HardDeletedEntities { get; }
 }

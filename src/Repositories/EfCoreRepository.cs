@@ -244,9 +244,10 @@ public class EfCoreRepository<TDbContext, TEntity> : IRepository<TEntity>
             (await GetDbSetAsync()).Attach(entity);
         }
 
-        // The entry state is set to Deleted directly instead of calling Remove, which is what
-        // separates a hard delete from DeleteAsync.
+        // Marking the entity on the context is what separates a hard delete from DeleteAsync:
+        // EasilyDbContext then removes the row instead of soft-deleting it.
         dbContext.Entry(entity).State = EntityState.Deleted;
+        (dbContext as ISoftDeleteQueryFilter)?.HardDeletedEntities.Add(entity);
 
         if (autoSave)
         {
@@ -269,6 +270,7 @@ public class EfCoreRepository<TDbContext, TEntity> : IRepository<TEntity>
             }
 
             dbContext.Entry(entity).State = EntityState.Deleted;
+            (dbContext as ISoftDeleteQueryFilter)?.HardDeletedEntities.Add(entity);
         }
 
         if (autoSave)
