@@ -77,17 +77,24 @@ public class UnitOfWorkDbContextProvider<TDbContext> : IEfCoreDbContextProvider<
         // 如果启用了读写分离，解析对应的连接字符串
         if (_connectionStringResolver != null && _connectionStringResolver.IsEnabled())
         {
-            // The resolved connection string and builder are not used. The context returned below
-            // always comes from the container.
+            // Each context is then one of its own, made with the container's options and
+            // dependencies, and pointed at the master or a replica before it opens a connection.
             var connectionString = !isReadOnly 
                 ? _connectionStringResolver.GetMasterConnectionString() 
                 : _connectionStringResolver.GetSlaveConnectionString();
             
-            var optionsBuilder = new DbContextOptionsBuilder<TDbContext>();
+            var dbContext = ActivatorUtilities.CreateInstance<TDbContext>(_serviceProvider);
+            dbContext.Database.SetConnectionString(connectionString);
+            if (isReadOnly && (_serviceProvider.GetService<EfCoreReadWriteSplittingOptions>()?.AutoNoTrackingForReadOnly ?? true))
+            {
+                dbContext.ChangeTracker.QueryTrackingBehavior = QueryTrackingBehavior.NoTracking;
+            }
+
+            return dbContext;
         }
 
-        // This returns the container's lifetime-scoped instance, so the read-only and master keys
-        // may end up sharing the same DbContext object.
+        // Without splitting this returns the container's lifetime-scoped instance, so the read-only
+        // and master keys may end up sharing the same DbContext object.
         return _serviceProvider.GetRequiredService<TDbContext>();
     }
 
