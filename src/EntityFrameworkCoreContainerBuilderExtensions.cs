@@ -1,6 +1,8 @@
 using System;
 using Autofac;
+using Autofac.Extensions.DependencyInjection;
 using EasilyFramework.Domain.Repositories;
+using EasilyFramework.EntityFrameworkCore.Extensions;
 using EasilyFramework.EntityFrameworkCore.Linq;
 using EasilyFramework.EntityFrameworkCore.Repositories;
 using EasilyFramework.EntityFrameworkCore.Uow;
@@ -42,6 +44,13 @@ public static class EntityFrameworkCoreContainerBuilderExtensions
     public static ContainerBuilder AddDbContext<TDbContext>(this ContainerBuilder builder, Action<DbContextOptionsBuilder> optionsAction = null)
         where TDbContext : DbContext
     {
+        // The context provider, the unit of work and its manager, the repositories of every DbSet
+        // and IServiceProvider come from the Microsoft.Extensions.DependencyInjection registration,
+        // where the context type is known. The context registered below replaces its own.
+        var services = new ServiceCollection();
+        services.AddEasilyDbContext<TDbContext>(optionsAction);
+        builder.Populate(services);
+
         builder.Register(ctx =>
         {
             var optionsBuilder = new DbContextOptionsBuilder<TDbContext>();

@@ -1,6 +1,10 @@
+using Autofac;
 using EasilyFramework.Domain.Repositories;
+using EasilyFramework.EntityFrameworkCore;
+using EasilyFramework.EntityFrameworkCore.Linq;
 using EasilyFramework.EntityFrameworkCore.Uow;
 using EasilyFramework.Uow;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BackEnd.Tests;
@@ -31,5 +35,28 @@ public class RegistrationTests
 
         var found = await app.InScope(sp => sp.GetRequiredService<IReadOnlyRepository<Book, Guid>>().FindAsync(id));
         Assert.Equal("A", found!.Title);
+    }
+
+    [Fact]
+    public async Task Autofac_ResolvesTheExecuterTheContextAndWorkingRepositories()
+    {
+        var builder = new ContainerBuilder();
+        builder.AddEasilyEntityFrameworkCore();
+        builder.AddDbContext<TestDbContext>(o => o.UseSqlite(TestApp.NewDatabase()));
+        await using var container = builder.Build();
+        await using var scope = container.BeginLifetimeScope();
+
+        Assert.Same(EfCoreAsyncQueryableExecuter.Instance, scope.Resolve<IAsyncQueryableExecuter>());
+        scope.Resolve<TestDbContext>().Database.EnsureCreated();
+        var books = scope.Resolve<IRepository<Book>>();
+        var keyed = scope.Resolve<IRepository<Book, Guid>>();
+        using (var uow = scope.Resolve<IUnitOfWorkManager>().Begin(isTransactional: true))
+        {
+            await books.InsertAsync(new Book { Title = "Autofac" });
+            await uow.CompleteAsync();
+        }
+
+        var book = Assert.Single(await books.GetListAsync());
+        Assert.Equal("Autofac", (await keyed.GetAsync(book.Id)).Title);
     }
 }
