@@ -2,6 +2,8 @@ using EasilyFramework.Core.DataFiltering;
 using EasilyFramework.Core.MultiTenancy;
 using EasilyFramework.Core.Security;
 using EasilyFramework.Core.Time;
+using EasilyFramework.Domain.Entities;
+using EasilyFramework.Domain.Repositories;
 using EasilyFramework.EntityFrameworkCore.Extensions;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -46,6 +48,18 @@ public sealed class TestApp : IDisposable
         using var scope = Services.CreateScope();
         return await action(scope.ServiceProvider);
     }
+
+    public async Task InScope(Func<IServiceProvider, Task> action) =>
+        await InScope(async sp => { await action(sp); return true; });
+
+    public Task Insert<TEntity>(params TEntity[] entities) where TEntity : class, IEntity =>
+        InScope(sp => sp.GetRequiredService<IRepository<TEntity>>().InsertManyAsync(entities, autoSave: true));
+
+    /// <summary>
+    /// Every row of the entity's table, with the query filters ignored.
+    /// </summary>
+    public Task<List<TEntity>> AllRows<TEntity>() where TEntity : class =>
+        InScope(sp => sp.GetRequiredService<TestDbContext>().Set<TEntity>().IgnoreQueryFilters().AsNoTracking().ToListAsync());
 
     public void Dispose()
     {

@@ -22,7 +22,6 @@ public class UnitOfWorkTests
             var api = (EfCoreDatabaseApi)uow.FindDatabaseApi(typeof(TestDbContext).FullName!)!;
             Assert.Equal(2, api.GetTrackedEntities().Count());
             await uow.CompleteAsync();
-            return 0;
         });
         await app.InScope(async sp =>
         {
@@ -38,7 +37,6 @@ public class UnitOfWorkTests
                 await books.InsertAsync(new Book { Title = "Abandoned" }, autoSave: true);
             }
             Assert.Null(manager.Current);
-            return 0;
         });
 
         var titles = await app.InScope(async sp =>
