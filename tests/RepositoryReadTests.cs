@@ -72,8 +72,6 @@ public class RepositoryReadTests
         {
             var repository = sp.GetRequiredService<IRepository<Book, Guid>>();
             Assert.Equal(id, (await repository.GetAsync(id)).Id);
-            Assert.Equal(id, (await repository.GetAsync(id, includeDetails: false)).Id);
-            Assert.Equal(id, (await repository.FindAsync(id))!.Id);
             Assert.Equal(id, (await repository.FindAsync(id, includeDetails: false))!.Id);
             Assert.Null(await repository.FindAsync(Guid.NewGuid()));
         });

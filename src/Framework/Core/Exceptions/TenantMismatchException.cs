@@ -5,14 +5,8 @@ namespace EasilyFramework.Core.Exceptions;
 /// </summary>
 public class TenantMismatchException : Exception
 {
-    public Guid? CurrentTenantId { get; }
-
-    public Guid? EntityTenantId { get; }
-
     public TenantMismatchException(Guid? currentTenantId, Guid? entityTenantId)
         : base($"The entity belongs to tenant '{entityTenantId}', but the current tenant is '{currentTenantId}'.")
     {
-        CurrentTenantId = currentTenantId;
-        EntityTenantId = entityTenantId;
     }
 }

@@ -6,5 +6,5 @@ namespace EasilyFramework.Domain.Entities;
 /// <typeparam name="TKey">主键类型</typeparam>
 public interface IEntity<TKey> : IEntity
 {
-    TKey Id { get; set; }
+    TKey Id { get; }
 }
