@@ -8,9 +8,9 @@ public class PagedResultDto<T>
     /// <summary>
     /// The number of rows that match, over all pages.
     /// </summary>
-    public long TotalCount { get; set; }
+    public long TotalCount { get; }
 
-    public List<T> Items { get; set; }
+    public List<T> Items { get; }
 
     public PagedResultDto(long totalCount, List<T> items)
     {
