@@ -1,5 +1,6 @@
 using System;
 using Autofac;
+using Autofac.Core;
 using Autofac.Extensions.DependencyInjection;
 using EasilyFramework.Domain.Repositories;
 using EasilyFramework.EntityFrameworkCore.Extensions;
@@ -25,13 +26,13 @@ public static class EntityFrameworkCoreContainerBuilderExtensions
             .SingleInstance();
 
         // 注册通用仓储
-        builder.RegisterGeneric(typeof(EfCoreRepository<,>))
+        builder.RegisterGeneric((ctx, types) => CreateRepository(ctx, typeof(EfCoreRepository<,>), types))
             .As(typeof(IRepository<>))
             .InstancePerLifetimeScope();
 
-        // The two- and three-parameter open generics map onto the one- and two-parameter
-        // repository interfaces, so both generic arities must line up.
-        builder.RegisterGeneric(typeof(EfCoreRepository<,,>))
+        // The repository types take the context type first, which the interfaces do not name, so
+        // each is closed over the registered DbContext whose model holds the entity.
+        builder.RegisterGeneric((ctx, types) => CreateRepository(ctx, typeof(EfCoreRepository<,,>), types))
             .As(typeof(IRepository<,>))
             .InstancePerLifetimeScope();
 
@@ -61,5 +62,17 @@ public static class EntityFrameworkCoreContainerBuilderExtensions
         }).As<TDbContext>().InstancePerLifetimeScope();
 
         return builder;
+    }
+
+    /// <summary>
+    /// 创建仓储：按实体所在的 DbContext 闭合仓储类型。
+    /// </summary>
+    private static object CreateRepository(IComponentContext context, Type repositoryType, Type[] types)
+    {
+        var dbContextType = context.ComponentRegistry.Registrations
+            .SelectMany(r => r.Services).OfType<TypedService>().Select(s => s.ServiceType)
+            .First(t => typeof(DbContext).IsAssignableFrom(t) && ((DbContext)context.Resolve(t)).Model.FindEntityType(types[0]) != null);
+        var dbContextProvider = context.Resolve(typeof(IEfCoreDbContextProvider<>).MakeGenericType(dbContextType));
+        return Activator.CreateInstance(repositoryType.MakeGenericType([dbContextType, .. types]), dbContextProvider);
     }
 }

@@ -58,5 +58,8 @@ public class RegistrationTests
 
         var book = Assert.Single(await books.GetListAsync());
         Assert.Equal("Autofac", (await keyed.GetAsync(book.Id)).Title);
+
+        var record = await scope.Resolve<IRepository<AuditRecord<long>, int>>().InsertAsync(new AuditRecord<long> { Note = "n" }, autoSave: true);
+        Assert.Equal(record.Id, Assert.Single(await scope.Resolve<IRepository<AuditRecord<long>>>().GetListAsync()).Id);
     }
 }

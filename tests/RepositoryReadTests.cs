@@ -74,6 +74,7 @@ public class RepositoryReadTests
             Assert.Equal(id, (await repository.GetAsync(id)).Id);
             Assert.Equal(id, (await repository.FindAsync(id, includeDetails: false))!.Id);
             Assert.Null(await repository.FindAsync(Guid.NewGuid()));
+            await Assert.ThrowsAsync<KeyNotFoundException>(() => repository.GetAsync(Guid.NewGuid()));
         });
     }
 

@@ -30,4 +30,11 @@ public class TestDbContext : EasilyDbContext<TestDbContext>
         : base(options, dataFilter, currentUser, currentTenant, clock, multiTenancyOptions)
     {
     }
+
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+    {
+        // An entity with no DbSet property, which only the Autofac open generics give repositories.
+        modelBuilder.Entity<AuditRecord<long>>();
+        base.OnModelCreating(modelBuilder);
+    }
 }

@@ -11,7 +11,7 @@ public class DefaultEfCoreConnectionStringResolver : IEfCoreConnectionStringReso
     private readonly EfCoreReadWriteSplittingOptions _options;
     private int _roundRobinIndex = 0;
     private readonly object _lock = new();
-    private readonly Random _random = new();
+    private readonly Random _random = Random.Shared;
     
     /// <summary>
     /// Configuration is checked only when splitting is enabled, so a disabled setup may leave both

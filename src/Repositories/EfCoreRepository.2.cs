@@ -25,7 +25,7 @@ public class EfCoreRepository<TDbContext, TEntity, TKey> : EfCoreRepository<TDbC
     /// </summary>
     public virtual async Task<TEntity> GetAsync(TKey id, bool includeDetails = true)
     {
-        return await FindAsync(id, includeDetails);
+        return await FindAsync(id, includeDetails) ?? throw new KeyNotFoundException($"未找到ID为 {id} 的实体 {typeof(TEntity).Name}");
     }
 
     /// <summary>
