@@ -321,14 +321,14 @@ public class EfCoreRepository<TDbContext, TEntity> : IRepository<TEntity>
 
         query = query.Where(specification.ToExpression());
 
-        if (specification is ISpecificationWithIncludes<TEntity> iSpecificationWithIncludes)
+        if (specification is ISpecificationWithIncludes<TEntity> specificationWithIncludes)
         {
-            foreach (var include in iSpecificationWithIncludes.Includes)
+            foreach (var include in specificationWithIncludes.Includes)
             {
                 query = query.Include(include);
             }
 
-            foreach (var includeString in iSpecificationWithIncludes.IncludeStrings)
+            foreach (var includeString in specificationWithIncludes.IncludeStrings)
             {
                 query = query.Include(includeString);
             }
