@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace EasilyFramework.EntityFrameworkCore.Repositories;
 
 /// <summary>
-/// EfCoreRepository 扩展方法（修复异步调用问题）
+/// EfCoreRepository 扩展方法
 /// </summary>
 public static class EfCoreRepositoryExtensions
 {
